@@ -3093,6 +3093,20 @@ namespace PersonalEulogy
             catch { return PickupIndex.none; }
         }
 
+        private static PickupIndex GetRawGenericPickupIndex(GenericPickupController gpc)
+        {
+            try
+            {
+                PickupIndex raw;
+                if (GenericPickupStateField != null && TryExtractPickupIndex(GenericPickupStateField.GetValue(gpc), out raw))
+                    return raw;
+            }
+            catch
+            {
+            }
+            return GetGenericPickupIndex(gpc);
+        }
+
         private static PickupIndex GetTerminalPickupIndex(ShopTerminalBehavior terminal)
         {
             try { return terminal.CurrentPickup().pickupIndex; }
