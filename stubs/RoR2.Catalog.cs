@@ -77,6 +77,8 @@ namespace RoR2
             new ItemDef { name = "LunarDagger", nameToken = "ITEM_LUNARDAGGER_NAME", tier = ItemTier.Lunar },
             new ItemDef { name = "GoldOnHit", nameToken = "ITEM_GOLDONHIT_NAME", tier = ItemTier.Lunar },
             new ItemDef { name = "RandomlyLunar", nameToken = "ITEM_RANDOMLYLUNAR_NAME", tier = ItemTier.Lunar },
+            new ItemDef { name = "ShieldOnly", nameToken = "ITEM_SHIELDONLY_NAME", tier = ItemTier.Lunar },
+            new ItemDef { name = "LunarPrimaryReplacement", nameToken = "ITEM_LUNARPRIMARYREPLACEMENT_NAME", tier = ItemTier.Lunar },
             new ItemDef { name = "ArtifactKey", nameToken = "ITEM_ARTIFACTKEY_NAME", tier = ItemTier.Boss, tags = new[] { ItemTag.WorldUnique } },
             new ItemDef { name = "TitanGoldDuringTP", nameToken = "ITEM_TITANGOLDDURINGTP_NAME", tier = ItemTier.Boss, tags = new[] { ItemTag.BrotherBlacklist } },
             new ItemDef { name = "PowerCube", nameToken = "ITEM_POWERCUBE_NAME", tier = ItemTier.Tier2 }
@@ -214,6 +216,8 @@ namespace RoR2
             { "ITEM_LUNARDAGGER_NAME", "Shaped Glass" },
             { "ITEM_GOLDONHIT_NAME", "Brittle Crown" },
             { "ITEM_RANDOMLYLUNAR_NAME", "Eulogy Zero" },
+            { "ITEM_SHIELDONLY_NAME", "Transcendence" },
+            { "ITEM_LUNARPRIMARYREPLACEMENT_NAME", "Visions of Heresy" },
             { "ITEM_ARTIFACTKEY_NAME", "Artifact Key" },
             { "ITEM_TITANGOLDDURINGTP_NAME", "Halcyon Seed" },
             { "ITEM_POWERCUBE_NAME", "Power Cube" },

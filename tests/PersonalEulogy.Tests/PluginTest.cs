@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using PersonalEulogy;
 using RoR2;
 using StandIn;
@@ -23,9 +24,44 @@ namespace PersonalEulogy.Tests
 
         protected string Log => log.ToString();
 
+        protected CharacterMaster HostPlayer { get; private set; }
+
+        protected CharacterMaster RemotePlayer { get; private set; }
+
         protected static Plugin Load()
         {
             return Host.LoadPlugin<Plugin>();
+        }
+
+        protected void StartGame(int hostStacks = 20, int remoteStacks = 0, string scene = "golemplains", ulong seed = 1UL)
+        {
+            Load();
+            Host.StartRun(seed, scene);
+            HostPlayer = Host.AddPlayer("Host", true, hostStacks);
+            RemotePlayer = Host.AddPlayer("Remote", false, remoteStacks);
+        }
+
+        protected static UniquePickup Unique(string name)
+        {
+            return new UniquePickup(Host.Pickup(name));
+        }
+
+        protected static bool IsLunar(PickupIndex pickup)
+        {
+            return PickupCatalog.GetPickupDef(pickup).isLunar;
+        }
+
+        protected static GenericPickupController[] Landed(Action drop)
+        {
+            GenericPickupController[] before = UnityEngine.Object.FindObjectsOfType<GenericPickupController>();
+            drop();
+            EngineLoop.Tick(50);
+            return UnityEngine.Object.FindObjectsOfType<GenericPickupController>().Except(before).ToArray();
+        }
+
+        protected static int Count(CharacterMaster master, string itemName)
+        {
+            return master.inventory.GetItemCountEffective(ItemCatalog.FindItemDef(itemName).itemIndex);
         }
 
         public void Dispose()
