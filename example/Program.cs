@@ -7,7 +7,7 @@ using UnityEngine;
 
 Host.Reset();
 Host.LoadPlugin<Plugin>();
-Host.StartRun(20261210UL);
+Host.StartRun(2UL);
 CharacterMaster host = Host.AddPlayer("Host", true, 20);
 CharacterMaster remote = Host.AddPlayer("Remote", false, 0);
 
@@ -28,21 +28,19 @@ EngineLoop.Tick(15);
 Console.WriteLine("Remote is shown: " + hostPickup.pickupDisplay.shownPickup + " and " + remotePickup.pickupDisplay.shownPickup + ".");
 Host.PlayAs(host, true);
 
-hostPickup.AttemptGrant(host.GetBody());
-remotePickup.AttemptGrant(remote.GetBody());
-Console.WriteLine("Host takes its chest's item and receives: " + Received(host) + ".");
-Console.WriteLine("Remote takes its chest's item and receives: " + Received(remote) + ".");
+Console.WriteLine("Host takes its chest's item and receives: " + Received(host, hostPickup) + ".");
+Console.WriteLine("Remote takes its chest's item and receives: " + Received(remote, remotePickup) + ".");
 
 static GenericPickupController PickupNear(Vector3 position)
 {
     return UnityEngine.Object.FindObjectsOfType<GenericPickupController>().OrderBy(p => (p.transform.position - position).sqrMagnitude).First();
 }
 
-static string Received(CharacterMaster master)
+static string Received(CharacterMaster master, GenericPickupController pickup)
 {
-    string[] names = PickupCatalog.allPickups
-        .Where(p => p.itemIndex != ItemIndex.None && p.itemIndex != DLC1Content.Items.RandomlyLunar.itemIndex && master.inventory.GetItemCountEffective(p.itemIndex) > 0)
-        .Select(p => p.pickupIndex.ToString())
-        .ToArray();
+    PickupDef[] items = PickupCatalog.allPickups.Where(p => p.itemIndex != ItemIndex.None).ToArray();
+    int[] before = items.Select(p => master.inventory.GetItemCountEffective(p.itemIndex)).ToArray();
+    pickup.AttemptGrant(master.GetBody());
+    string[] names = items.Where((p, i) => master.inventory.GetItemCountEffective(p.itemIndex) > before[i]).Select(p => p.pickupIndex.ToString()).ToArray();
     return names.Length > 0 ? string.Join(", ", names) : "nothing";
 }
