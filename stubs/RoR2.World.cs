@@ -82,7 +82,7 @@ namespace RoR2
             pickupDisplay.SetPickup(ref _pickupState, false);
         }
 
-        private void OnTriggerStay(Collider other)
+        public void OnTriggerStay(Collider other)
         {
             if (!NetworkServer.active || other == null)
                 return;

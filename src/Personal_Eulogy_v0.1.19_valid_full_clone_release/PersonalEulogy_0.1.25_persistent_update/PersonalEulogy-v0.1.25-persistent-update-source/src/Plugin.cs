@@ -2777,7 +2777,7 @@ namespace PersonalEulogy
                     pickup = go.GetComponentInChildren<GenericPickupController>();
                 if (pickup == null || pickup.pickupDisplay == null)
                     return;
-                PickupIndex actual = GetGenericPickupIndex(pickup);
+                PickupIndex actual = GetRawGenericPickupIndex(pickup);
                 if (actual == PickupIndex.none || IsExcludedLootSource(pickup) || !IsEligibleForReplacement(actual))
                 {
                     ClientViews.Remove(key);
