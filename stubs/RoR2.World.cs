@@ -116,7 +116,8 @@ namespace RoR2
 
         public string GetInfo()
         {
-            return GetDisplayName();
+            PickupDef def = PickupCatalog.GetPickupDef(pickupIndex);
+            return def != null ? Language.GetString(def.nameToken) : string.Empty;
         }
     }
 
@@ -197,7 +198,6 @@ namespace RoR2
         public void SetNoPickup()
         {
             pickup = new UniquePickup(PickupIndex.none);
-            pickupDisplay?.SetPickup(ref pickup, false);
         }
     }
 

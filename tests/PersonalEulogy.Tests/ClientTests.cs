@@ -36,6 +36,7 @@ namespace PersonalEulogy.Tests
             picker.OnDisplayBegin();
 
             Assert.True(IsLunar(view));
+            Assert.Equal(view, pickup.pickupIndex);
             Assert.Equal(view.ToString(), pickup.GetDisplayName());
             Assert.Equal("Pick up " + view, pickup.GetContextString(null));
             Assert.True(IsLunar(terminal.pickupDisplay.shownPickup));
@@ -80,6 +81,7 @@ namespace PersonalEulogy.Tests
             Assert.Equal("Found: " + hostView, pinged);
             Assert.Equal("Found: " + hostView, indicator.pingText);
             Assert.Equal(hostView.ToString(), ((IInspectInfoProvider)pickup).GetInfo());
+            Assert.Equal(hostView.ToString(), pickup.GetDisplayName());
             Assert.Equal(Host.Pickup("Syringe"), pickup.pickup.pickupIndex);
         }
     }

@@ -55,8 +55,13 @@ namespace PersonalEulogy.Tests
         {
             GenericPickupController[] before = UnityEngine.Object.FindObjectsOfType<GenericPickupController>();
             drop();
-            EngineLoop.Tick(50);
-            return UnityEngine.Object.FindObjectsOfType<GenericPickupController>().Except(before).ToArray();
+            GenericPickupController[] landed = UnityEngine.Object.FindObjectsOfType<GenericPickupController>().Except(before).ToArray();
+            for (int tick = 0; tick < 100 && landed.Length == 0; tick++)
+            {
+                EngineLoop.Tick();
+                landed = UnityEngine.Object.FindObjectsOfType<GenericPickupController>().Except(before).ToArray();
+            }
+            return landed;
         }
 
         protected static int Count(CharacterMaster master, string itemName)

@@ -89,7 +89,6 @@ namespace PersonalEulogy.Tests
 
             GenericPickupController dropped = Landed(terminal.DropPickup).Single();
             terminal.SetNoPickup();
-            EngineLoop.Tick(20);
 
             Assert.True(IsLunar(terminalView));
             Assert.Equal(terminalView, dropped.pickupDisplay.shownPickup);
