@@ -59,7 +59,7 @@ namespace StandIn
             if (local)
             {
                 masterObject.GetComponent<NetworkIdentity>().hasAuthority = true;
-                LocalUserManager.FirstLocalUser = new LocalUser { cachedMaster = master };
+                LocalUserManager.FirstLocalUser = new LocalUser();
             }
             else
             {
@@ -95,7 +95,7 @@ namespace StandIn
             NetworkServer.active = asServer;
             foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances)
                 player.GetComponent<NetworkIdentity>().hasAuthority = player.master == localPlayer;
-            LocalUserManager.FirstLocalUser = new LocalUser { cachedMaster = localPlayer };
+            LocalUserManager.FirstLocalUser = new LocalUser();
             NetworkConnection connection = localPlayer.playerCharacterMasterController.networkUser.connectionToClient;
             if (!asServer && connection != null)
                 NetworkingAPI.ReceiveMessages(connection);

@@ -83,11 +83,6 @@ namespace R2API.Utils
     {
         public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.DifferentModVersionsAreOk)
         {
-            CompatibilityLevel = compatibility;
-            VersionStrictness = versionStrictness;
         }
-
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
     }
 }

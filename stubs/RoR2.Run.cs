@@ -156,7 +156,6 @@ namespace RoR2
 
     public class LocalUser
     {
-        public CharacterMaster cachedMaster;
     }
 
     public static class LocalUserManager

@@ -9,14 +9,6 @@ namespace PersonalEulogy.Tests
 {
     public class ClientTests : PluginTest
     {
-        private static GenericPickupController ChestDrop(string itemName, Vector3 position)
-        {
-            ChestBehavior chest = Host.Spawn<ChestBehavior>("Chest", position);
-            chest.currentPickup = Unique(itemName);
-            EngineLoop.Tick(20);
-            return Landed(chest.ItemDrop).Single();
-        }
-
         [Fact]
         public void RemoteClientShowsItsOwnView()
         {

@@ -9,24 +9,16 @@ namespace PersonalEulogy.Tests
 {
     public class OtherPluginTests : PluginTest
     {
-        private static GenericPickupController ChestDrop(Vector3 position)
-        {
-            ChestBehavior chest = Host.Spawn<ChestBehavior>("Chest", position);
-            chest.currentPickup = Unique("Syringe");
-            EngineLoop.Tick(20);
-            return Landed(chest.ItemDrop).Single();
-        }
-
         [Fact]
         public void AutoItemPickupGivesALunarToAPlayerWhoSeesTheOriginalOrLeavesIt()
         {
             StartGame();
-            GenericPickupController reassigned = ChestDrop(Vector3.zero);
+            GenericPickupController reassigned = ChestDrop("Syringe", Vector3.zero);
             AutoItemPickup.AutoItemPickup.GrantItem(reassigned, HostPlayer);
             Assert.Equal(1, Count(RemotePlayer, "Syringe"));
 
             RemotePlayer.inventory.GiveItemPermanent(DLC1Content.Items.RandomlyLunar.itemIndex, 20);
-            GenericPickupController left = ChestDrop(new Vector3(40f, 0f, 0f));
+            GenericPickupController left = ChestDrop("Syringe", new Vector3(40f, 0f, 0f));
             AutoItemPickup.AutoItemPickup.GrantItem(left, HostPlayer);
 
             Assert.True(left != null);
@@ -38,7 +30,7 @@ namespace PersonalEulogy.Tests
         public void LookingGlassNotificationNamesThePingersViewAndSkipsMastersWithoutAuthority()
         {
             StartGame();
-            GenericPickupController pickup = ChestDrop(Vector3.zero);
+            GenericPickupController pickup = ChestDrop("Syringe", Vector3.zero);
             PickupIndex hostView = pickup.pickupDisplay.shownPickup;
             PickupIndex hoof = Host.Pickup("Hoof");
             PickupIndex behemoth = Host.Pickup("Behemoth");

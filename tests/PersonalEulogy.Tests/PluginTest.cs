@@ -64,6 +64,14 @@ namespace PersonalEulogy.Tests
             return landed;
         }
 
+        protected static GenericPickupController ChestDrop(string itemName, Vector3 position)
+        {
+            ChestBehavior chest = Host.Spawn<ChestBehavior>("Chest", position);
+            chest.currentPickup = Unique(itemName);
+            EngineLoop.Tick(20);
+            return Landed(chest.ItemDrop).Single();
+        }
+
         protected static int Count(CharacterMaster master, string itemName)
         {
             return master.inventory.GetItemCountEffective(ItemCatalog.FindItemDef(itemName).itemIndex);

@@ -66,11 +66,8 @@ namespace PersonalEulogy.Tests
         public void ChestDropInheritsTheChestsRolls()
         {
             StartGame();
-            ChestBehavior chest = Host.Spawn<ChestBehavior>("Chest", Vector3.zero);
-            chest.currentPickup = Unique("Syringe");
-            EngineLoop.Tick(20);
 
-            GenericPickupController pickup = Landed(chest.ItemDrop).Single();
+            GenericPickupController pickup = ChestDrop("Syringe", Vector3.zero);
             PickupIndex hostView = pickup.pickupDisplay.shownPickup;
             int before = CountOf(HostPlayer, hostView);
             pickup.AttemptGrant(HostPlayer.GetBody());
