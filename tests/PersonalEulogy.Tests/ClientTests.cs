@@ -14,9 +14,7 @@ namespace PersonalEulogy.Tests
         {
             StartGame(hostStacks: 0, remoteStacks: 20);
             GenericPickupController pickup = ChestDrop("Syringe", Vector3.zero);
-            ShopTerminalBehavior terminal = Host.Spawn<ShopTerminalBehavior>("MultiShopTerminal", new Vector3(30f, 0f, 0f));
-            terminal.pickupDisplay = terminal.gameObject.AddComponent<PickupDisplay>();
-            terminal.pickup = Unique("Hoof");
+            ShopTerminalBehavior terminal = Terminal("Hoof", new Vector3(30f, 0f, 0f));
             PickupPickerController picker = Host.Spawn<PickupPickerController>("VoidPotential", new Vector3(-30f, 0f, 0f));
             picker.options = new[] { new PickupPickerController.Option { pickup = Unique("Behemoth"), available = true } };
             EngineLoop.Tick(20);
@@ -43,7 +41,7 @@ namespace PersonalEulogy.Tests
             GenericPickupController forRemote = ChestDrop("Syringe", new Vector3(40f, 0f, 0f));
             PickupIndex hostView = forHost.pickupDisplay.shownPickup;
             CharacterBody hostBody = HostPlayer.GetBody();
-            int before = HostPlayer.inventory.GetItemCountEffective(PickupCatalog.GetPickupDef(hostView).itemIndex);
+            int before = CountOf(HostPlayer, hostView);
 
             forHost.OnTriggerStay(hostBody.GetComponent<Collider>());
             forRemote.OnTriggerStay(RemotePlayer.GetBody().GetComponent<Collider>());
@@ -51,7 +49,7 @@ namespace PersonalEulogy.Tests
             Assert.Equal(Interactability.Available, forHost.GetInteractability(hostBody.GetComponent<Interactor>()));
             forHost.OnInteractionBegin(hostBody.GetComponent<Interactor>());
 
-            Assert.Equal(before + 1, HostPlayer.inventory.GetItemCountEffective(PickupCatalog.GetPickupDef(hostView).itemIndex));
+            Assert.Equal(before + 1, CountOf(HostPlayer, hostView));
             Assert.Equal(1, Count(RemotePlayer, "Syringe"));
             Assert.Equal(0, Count(HostPlayer, "Syringe"));
         }

@@ -72,6 +72,20 @@ namespace PersonalEulogy.Tests
             return Landed(chest.ItemDrop).Single();
         }
 
+        protected static ShopTerminalBehavior Terminal(string itemName, Vector3 position)
+        {
+            ShopTerminalBehavior terminal = Host.Spawn<ShopTerminalBehavior>("MultiShopTerminal", position);
+            terminal.pickupDisplay = terminal.gameObject.AddComponent<PickupDisplay>();
+            terminal.pickup = Unique(itemName);
+            EngineLoop.Tick(20);
+            return terminal;
+        }
+
+        protected static int CountOf(CharacterMaster master, PickupIndex pickup)
+        {
+            return master.inventory.GetItemCountEffective(PickupCatalog.GetPickupDef(pickup).itemIndex);
+        }
+
         protected static int Count(CharacterMaster master, string itemName)
         {
             return master.inventory.GetItemCountEffective(ItemCatalog.FindItemDef(itemName).itemIndex);

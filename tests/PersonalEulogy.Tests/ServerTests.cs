@@ -24,15 +24,6 @@ namespace PersonalEulogy.Tests
             return Landed(() => shrine.AddShrineStack(null)).Single();
         }
 
-        private static ShopTerminalBehavior Terminal(string itemName, Vector3 position)
-        {
-            ShopTerminalBehavior terminal = Host.Spawn<ShopTerminalBehavior>("MultiShopTerminal", position);
-            terminal.pickupDisplay = terminal.gameObject.AddComponent<PickupDisplay>();
-            terminal.pickup = Unique(itemName);
-            EngineLoop.Tick(20);
-            return terminal;
-        }
-
         private static PickupPickerController Picker(Vector3 position, CharacterMaster participant)
         {
             PickupPickerController picker = Host.Spawn<PickupPickerController>("OptionChest", position);
@@ -42,11 +33,6 @@ namespace PersonalEulogy.Tests
                 .Select(n => new PickupPickerController.Option { pickup = Unique(n), available = true })
                 .ToArray();
             return picker;
-        }
-
-        private static int CountOf(CharacterMaster master, PickupIndex pickup)
-        {
-            return master.inventory.GetItemCountEffective(PickupCatalog.GetPickupDef(pickup).itemIndex);
         }
 
         [Fact]
