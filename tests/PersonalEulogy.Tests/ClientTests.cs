@@ -74,5 +74,34 @@ namespace PersonalEulogy.Tests
             Assert.Equal(hostView.ToString(), pickup.GetDisplayName());
             Assert.Equal(Host.Pickup("Syringe"), pickup.pickup.pickupIndex);
         }
+
+        [Fact]
+        public void PickupsWithNoViewKeepTheirOwnNames()
+        {
+            StartGame();
+            PickupIndex crown = Host.Pickup("GoldOnHit");
+            GenericPickupController pickup = ChestDrop("GoldOnHit", Vector3.zero);
+            ShopTerminalBehavior terminal = Terminal("GoldOnHit", new Vector3(30f, 0f, 0f));
+            PingerController pinger = HostPlayer.GetComponent<PingerController>();
+            pinger.SetCurrentPing(new PingerController.PingInfo { targetGameObject = pickup.gameObject });
+            string pickupPing = UnityEngine.Object.FindObjectsOfType<PingIndicator>().Single().pingText;
+            pinger.SetCurrentPing(new PingerController.PingInfo { targetGameObject = terminal.gameObject });
+            string terminalPing = UnityEngine.Object.FindObjectsOfType<PingIndicator>().Single().pingText;
+
+            Assert.Equal(crown.ToString(), pickup.GetDisplayName());
+            Assert.Equal(crown.ToString(), ((IInspectInfoProvider)pickup).GetInfo());
+            Assert.Equal("Found: " + crown, pickupPing);
+            Assert.Equal("Found: " + crown, terminalPing);
+
+            Host.PlayAs(RemotePlayer, false);
+            PickupPickerController picker = Host.Spawn<PickupPickerController>("VoidPotential", new Vector3(-30f, 0f, 0f));
+            picker.options = new[] { "Hoof", "Behemoth" }
+                .Select(n => new PickupPickerController.Option { pickup = Unique(n), available = true })
+                .ToArray();
+            picker.OnDisplayBegin();
+
+            Assert.Equal(crown, pickup.pickupIndex);
+            Assert.Equal(new[] { Host.Pickup("Hoof"), Host.Pickup("Behemoth") }, picker.panelOptions);
+        }
     }
 }

@@ -1689,7 +1689,8 @@ namespace PersonalEulogy
 
                     PickupIndex replacement = PickupIndex.none;
                     ClientKey key = new ClientKey(KindPicker, netId.Value, i);
-                    ClientViews.TryGetValue(key, out replacement);
+                    if (!ClientViews.TryGetValue(key, out replacement))
+                        replacement = PickupIndex.none;
 
                     // On the server, resolve the participant's view from the same record
                     // when no synced client view is available yet.
@@ -2416,7 +2417,8 @@ namespace PersonalEulogy
             if (netId == NetworkInstanceId.Invalid)
                 return PickupIndex.none;
             PickupIndex value;
-            ClientViews.TryGetValue(new ClientKey(KindGround, netId.Value, 0), out value);
+            if (!ClientViews.TryGetValue(new ClientKey(KindGround, netId.Value, 0), out value))
+                return PickupIndex.none;
             return value;
         }
 
@@ -2428,7 +2430,8 @@ namespace PersonalEulogy
             if (netId == NetworkInstanceId.Invalid)
                 return PickupIndex.none;
             PickupIndex value;
-            ClientViews.TryGetValue(new ClientKey(KindTerminal, netId.Value, 0), out value);
+            if (!ClientViews.TryGetValue(new ClientKey(KindTerminal, netId.Value, 0), out value))
+                return PickupIndex.none;
             return value;
         }
 
