@@ -94,14 +94,11 @@ namespace PersonalEulogy.Tests
             Assert.Equal("Found: " + crown, terminalPing);
 
             Host.PlayAs(RemotePlayer, false);
-            PickupPickerController picker = Host.Spawn<PickupPickerController>("VoidPotential", new Vector3(-30f, 0f, 0f));
-            picker.options = new[] { "Hoof", "Behemoth" }
-                .Select(n => new PickupPickerController.Option { pickup = Unique(n), available = true })
-                .ToArray();
+            PickupPickerController picker = Picker(new Vector3(-30f, 0f, 0f), null);
             picker.OnDisplayBegin();
 
             Assert.Equal(crown, pickup.pickupIndex);
-            Assert.Equal(new[] { Host.Pickup("Hoof"), Host.Pickup("Behemoth") }, picker.panelOptions);
+            Assert.Equal(new[] { Host.Pickup("Syringe"), Host.Pickup("Hoof"), Host.Pickup("Behemoth") }, picker.panelOptions);
         }
     }
 }

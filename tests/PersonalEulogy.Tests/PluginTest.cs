@@ -72,6 +72,17 @@ namespace PersonalEulogy.Tests
             return Landed(chest.ItemDrop).Single();
         }
 
+        protected static PickupPickerController Picker(Vector3 position, CharacterMaster participant)
+        {
+            PickupPickerController picker = Host.Spawn<PickupPickerController>("OptionChest", position);
+            picker.gameObject.AddComponent<OptionChestBehavior>();
+            picker.gameObject.AddComponent<NetworkUIPromptController>().currentParticipantMaster = participant;
+            picker.options = new[] { "Syringe", "Hoof", "Behemoth" }
+                .Select(n => new PickupPickerController.Option { pickup = Unique(n), available = true })
+                .ToArray();
+            return picker;
+        }
+
         protected static ShopTerminalBehavior Terminal(string itemName, Vector3 position)
         {
             ShopTerminalBehavior terminal = Host.Spawn<ShopTerminalBehavior>("MultiShopTerminal", position);

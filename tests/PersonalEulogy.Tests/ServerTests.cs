@@ -24,17 +24,6 @@ namespace PersonalEulogy.Tests
             return Landed(() => shrine.AddShrineStack(null)).Single();
         }
 
-        private static PickupPickerController Picker(Vector3 position, CharacterMaster participant)
-        {
-            PickupPickerController picker = Host.Spawn<PickupPickerController>("OptionChest", position);
-            picker.gameObject.AddComponent<OptionChestBehavior>();
-            picker.gameObject.AddComponent<NetworkUIPromptController>().currentParticipantMaster = participant;
-            picker.options = new[] { "Syringe", "Hoof", "Behemoth" }
-                .Select(n => new PickupPickerController.Option { pickup = Unique(n), available = true })
-                .ToArray();
-            return picker;
-        }
-
         [Fact]
         public void VanillaTeamWideEulogySwapIsOff()
         {
