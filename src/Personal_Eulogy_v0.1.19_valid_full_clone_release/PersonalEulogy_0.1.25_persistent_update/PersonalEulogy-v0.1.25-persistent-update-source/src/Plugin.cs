@@ -1097,7 +1097,7 @@ namespace PersonalEulogy
                 }
                 if (original != null && stateType.IsValueType)
                 {
-                    object boxed = original;
+                    object boxed = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(original);
                     FieldInfo uniqueField = stateType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                         .FirstOrDefault(f => f.FieldType == typeof(UniquePickup));
                     if (uniqueField != null)
