@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -561,11 +562,11 @@ namespace PersonalEulogy
         {
             try
             {
-                Type pickupUtils = AppDomain.CurrentDomain.GetAssemblies()
+                Type autoItemPickup = AppDomain.CurrentDomain.GetAssemblies()
                     .Select(a => a.GetType("AutoItemPickup.AutoItemPickup", false))
                     .FirstOrDefault(t => t != null);
-                if (pickupUtils == null) return;
-                MethodInfo target = pickupUtils.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                if (autoItemPickup == null) return;
+                MethodInfo target = autoItemPickup.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                     .FirstOrDefault(m =>
                     {
                         if (m.Name != "GrantItem") return false;
@@ -1097,7 +1098,7 @@ namespace PersonalEulogy
                 }
                 if (original != null && stateType.IsValueType)
                 {
-                    object boxed = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(original);
+                    object boxed = RuntimeHelpers.GetObjectValue(original);
                     FieldInfo uniqueField = stateType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                         .FirstOrDefault(f => f.FieldType == typeof(UniquePickup));
                     if (uniqueField != null)
@@ -2443,7 +2444,7 @@ namespace PersonalEulogy
                 foreach (object arg in args)
                 {
                     GameObject gameObject = arg as GameObject;
-                    if (gameObject != null && gameObject != null)
+                    if (gameObject != null)
                         return gameObject;
 
                     if (arg != null)
@@ -2880,7 +2881,7 @@ namespace PersonalEulogy
                 return;
 
             object option = options.GetValue(key.Slot);
-            if (option == null || !TryReadPickerOptionPickup(option, out PickupIndex actual, out bool usesUnique, out MemberInfo member))
+            if (option == null || !TryReadPickerOptionPickup(option, out PickupIndex actual, out bool _, out MemberInfo _))
                 return;
 
             if (!ClientPickerOriginals.TryGetValue(key, out PickupIndex original))
@@ -3029,7 +3030,7 @@ namespace PersonalEulogy
         {
             try
             {
-                object value = usesUniquePickup ? (object)new UniquePickup(replacement) : (object)replacement;
+                object value = usesUniquePickup ? (object)new UniquePickup(replacement) : replacement;
                 FieldInfo field = member as FieldInfo;
                 if (field != null)
                 {
@@ -3327,9 +3328,7 @@ namespace PersonalEulogy
             {
                 object option = options.GetValue(i);
                 PickupIndex actual;
-                bool usesUnique;
-                MemberInfo member;
-                if (option == null || !TryReadPickerOptionPickup(option, out actual, out usesUnique, out member))
+                if (option == null || !TryReadPickerOptionPickup(option, out actual, out bool _, out MemberInfo _))
                     return string.Empty;
                 PickupWireRef wire = PickupWireRef.FromPickup(actual);
                 parts.Add(wire.Type.ToString() + ":" + wire.CatalogIndex);
